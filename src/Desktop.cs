@@ -124,13 +124,19 @@ class Desktop : Form {
             // case meet on one pipe, while different task files get separate windows.
             string key = BitConverter.ToString(SHA256.Create()
                 .ComputeHash(Encoding.UTF8.GetBytes(state.ToUpperInvariant())));
+            // Mono makes the pipe a socket under the temp folder, whose path may not exceed 108
+            // characters, so there the key drops its dashes.
+            if (Environment.OSVersion.Platform == PlatformID.Unix) key = key.Replace("-", "");
             string pipe = "Aown-" + key;
             FileStream gate;
             try {
                 // Opening with FileShare.None makes this file the per-list mutex. The using below
                 // holds it for the whole life of the window.
                 gate = new FileStream(state + ".lock", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
-            } catch (IOException error) when ((error.HResult & 0xffff) == 32) {
+                // Mono does not enforce FileShare.None between processes, but it does enforce a
+                // lock, which then fails with error 33.
+                if (Environment.OSVersion.Platform == PlatformID.Unix) gate.Lock(0, 0);
+            } catch (IOException error) when ((error.HResult & 0xffff) == 32 || (error.HResult & 0xffff) == 33) {
                 using (NamedPipeClientStream client = new NamedPipeClientStream(".", pipe, PipeDirection.InOut,
                     PipeOptions.None, TokenImpersonationLevel.Identification)) {
                     // Throws after 4 seconds if no server is listening, and the outer catch
@@ -159,8 +165,9 @@ class Desktop : Form {
             using (gate) {
             // The ACL grants access only to the current user's SID. A maximum of one server
             // instance means a second server with this name cannot be created.
-            PipeSecurity access = new PipeSecurity();
-            access.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User, PipeAccessRights.FullControl,
+            // Mono cannot read the user's SID, so there the pipe gets no ACL.
+            PipeSecurity access = Environment.OSVersion.Platform == PlatformID.Unix ? null : new PipeSecurity();
+            if (access != null) access.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User, PipeAccessRights.FullControl,
                 AccessControlType.Allow));
             using (NamedPipeServerStream instance = new NamedPipeServerStream(pipe, PipeDirection.InOut, 1,
                 PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 4096, 4096, access))
