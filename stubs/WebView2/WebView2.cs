@@ -145,7 +145,7 @@ namespace Microsoft.Web.WebView2.Core {
 
 namespace Microsoft.Web.WebView2.WinForms {
     public class WebView2 : Control {
-        readonly TextBox page = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, Dock = DockStyle.Fill };
+        readonly ListBox page = new ListBox { HorizontalScrollbar = true, IntegralHeight = false, Dock = DockStyle.Fill };
         readonly TextBox input = new TextBox { Dock = DockStyle.Bottom };
         public WebView2() {
             Controls.Add(page); Controls.Add(input);
@@ -158,7 +158,9 @@ namespace Microsoft.Web.WebView2.WinForms {
         public bool AllowExternalDrop { get; set; }
         public CoreWebView2 CoreWebView2 { get; private set; }
         public Task EnsureCoreWebView2Async(CoreWebView2Environment environment) {
-            if (CoreWebView2 == null) CoreWebView2 = new CoreWebView2(text => page.AppendText(text + Environment.NewLine));
+            if (CoreWebView2 == null) CoreWebView2 = new CoreWebView2(text => {
+                foreach (string line in text.Split('\n')) page.TopIndex = page.Items.Add(line.TrimEnd('\r'));
+            });
             return Task.FromResult(0);
         }
     }
