@@ -175,6 +175,6 @@ public class WindowTests : Fixture {
         window = Probe.Start(State);
         window.Type(new { op = "init" });
         Assert.StartsWith("Could not load tasks: ", Window.Answer(DialogResult.OK));
-        window.Close();
+        Window.Until(() => window.Form.IsDisposed);
     }
 }
