@@ -14,15 +14,15 @@ using Xunit;
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 /// <summary>
-/// Serves Body on 127.0.0.1 with byte ranges, slowly while Slow is set, an HTML page at /page.html
-/// and 404 at /missing.
+/// Serves Body on 127.0.0.1 with byte ranges, slowly while Slow is set and not at all while Held is,
+/// an HTML page at /page.html and 404 at /missing.
 /// </summary>
 public sealed class Server : IDisposable {
     public static readonly byte[] Body = new byte[1 << 20];
     static Server() { new Random(7).NextBytes(Body); }
     readonly HttpListener listener = new HttpListener();
     public readonly string Root;
-    public volatile bool Slow;
+    public volatile bool Slow, Held;
     public Server() {
         TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start(); int port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
@@ -52,6 +52,7 @@ public sealed class Server : IDisposable {
             if (context.Request.HttpMethod == "HEAD") return;
             for (long at = first; at <= last; at += 16384) {
                 if (Slow) Thread.Sleep(100);
+                while (Held) Thread.Sleep(100);
                 response.OutputStream.Write(body, (int)at, (int)Math.Min(16384, last - at + 1));
             }
         } catch (Exception) {
@@ -76,10 +77,12 @@ public abstract class Fixture : IDisposable {
             UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
         start.EnvironmentVariables["AOWN_STATE"] = state;
         using (Process process = Process.Start(start)) {
-            System.Threading.Tasks.Task<string> errors = process.StandardError.ReadToEndAsync();
-            string output = process.StandardOutput.ReadToEnd();
-            Assert.True(process.WaitForExit(60000));
-            return Tuple.Create(process.ExitCode, output, errors.Result);
+            System.Threading.Tasks.Task<string> errors = process.StandardError.ReadToEndAsync(), output = process.StandardOutput.ReadToEndAsync();
+            // A launch that hangs, on a message box say, is killed so that the test fails instead.
+            bool exited = process.WaitForExit(60000);
+            if (!exited) process.Kill();
+            Assert.True(exited);
+            return Tuple.Create(process.ExitCode, output.Result, errors.Result);
         }
     }
     public virtual void Dispose() { Server.Dispose(); try { Directory.Delete(Folder, true); } catch (IOException) {} }
@@ -98,9 +101,13 @@ class Probe : Desktop {
     /// <summary>
     /// Starts run on an STA thread, as Main does, and returns once its window shows the page.
     /// </summary>
-    public static Window Start(string state, Action run) {
+    public static Window Start(string state, Action run, bool listens = false) {
         Environment.SetEnvironmentVariable("AOWN_STATE", state);
-        Thread thread = new Thread(() => run());
+        Thread thread = new Thread(() => {
+            WindowsFormsSynchronizationContext.AutoInstall = !listens;
+            if (listens) SynchronizationContext.SetSynchronizationContext(new ThreadContext());
+            run();
+        });
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
         Desktop form = null;
@@ -108,7 +115,19 @@ class Probe : Desktop {
             && (bool)form.Invoke((Func<bool>)(() => ((Microsoft.Web.WebView2.WinForms.WebView2)form.Controls[0]).CoreWebView2 != null)));
         return new Window(form, thread);
     }
-    public static Window Start(string state) { return Start(state, () => RunSingle(() => new Probe())); }
+    public static Window Start(string state, bool listens = false) { return Start(state, () => RunSingle(() => new Probe()), listens); }
+}
+
+/// <summary>
+/// Mono's WindowsFormsSynchronizationContext posts to a control of the first window thread in the process, so
+/// once that test ends the pipe listener of a later window never resumes; a window that listens posts to its own.
+/// </summary>
+sealed class ThreadContext : SynchronizationContext {
+    readonly Control control = new Control();
+    public ThreadContext() { control.CreateControl(); }
+    public override SynchronizationContext CreateCopy() { return this; }
+    public override void Post(SendOrPostCallback callback, object state) { control.BeginInvoke(callback, state); }
+    public override void Send(SendOrPostCallback callback, object state) { control.Invoke(callback, state); }
 }
 
 /// <summary>

@@ -11,8 +11,8 @@ using Xunit;
 public class WindowTests : Fixture {
     Window window;
     string Target(string name) { return Path.Combine(Folder, name); }
-    Window Open() {
-        window = Probe.Start(State);
+    Window Open(bool listens = false) {
+        window = Probe.Start(State, listens);
         window.Type(new { op = "init" });
         Window.Until(() => window.Sent.Any(message => message.ContainsKey("jobs")));
         return window;
@@ -22,7 +22,7 @@ public class WindowTests : Fixture {
         window.Type(new { op = "add", url = Server.Root + name, path = Folder, start = true });
     }
     public override void Dispose() {
-        Server.Slow = false;
+        Server.Slow = Server.Held = false;
         if (window != null) window.Dispose();
         base.Dispose();
     }
@@ -57,7 +57,7 @@ public class WindowTests : Fixture {
 
     [Fact]
     public void SecondLaunchHandsItsLinkToTheWindow() {
-        Open();
+        Open(true);
         var run = Launch(State, "--gui", Server.Root + "file.bin", Target("second.bin"));
         Assert.Equal(0, run.Item1);
         Window.Until(() => File.Exists(Target("second.bin")));
@@ -67,7 +67,8 @@ public class WindowTests : Fixture {
 
     [Fact]
     public void BusyAddsNothingButAForwardedLinkWaitsQueued() {
-        Open();
+        Open(true);
+        Server.Held = true;
         foreach (string name in new[] { "a.bin", "b.bin", "c.bin" }) Add(name);
         Window.Until(() => window.Phase(2) == "downloading");
         Add("d.bin");
