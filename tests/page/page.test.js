@@ -16,7 +16,7 @@ function open() {
     }
   });
   const document = dom.window.document;
-  return { document, posted, reply: data => handler({ data }), $: id => document.getElementById(id) };
+  return { posted, reply: data => handler({ data }), $: id => document.getElementById(id) };
 }
 
 test("posts init on load and add from the form", () => {
