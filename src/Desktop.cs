@@ -190,8 +190,10 @@ class Desktop : Form {
     /// </summary>
     async void Listen() {
         while (!IsDisposed && !closed) {
+            bool accepted = false;
             try {
                 await inbox.WaitForConnectionAsync();
+                accepted = true;
                 // leaveOpen is true because the same pipe stream is reused for the next client.
                 using (StreamReader reader = new StreamReader(inbox, Encoding.UTF8, false, 4096, true)) {
                     Task<string> input = reader.ReadLineAsync();
@@ -220,7 +222,7 @@ class Desktop : Form {
                     inbox.WriteByte(1);
                 }
             } catch (Exception error) { Diagnose("Activate " + error.GetType().Name); }
-            finally { if (inbox.IsConnected) inbox.Disconnect(); }
+            finally { if (accepted) inbox.Disconnect(); }
         }
     }
     /// <summary>
@@ -265,8 +267,9 @@ class Desktop : Form {
         timer.Tick += (s, e) => { try {
             if (closing) { Dictionary<string, object> state = Call(new { op = "close" });
                 if (state.ContainsKey("waiting")) return;
-                if (!state.ContainsKey("closed") && MessageBox.Show(Local("任务列表保存失败。仍要退出吗？", "Could not save the task list. Exit anyway?"), "Aown", MessageBoxButtons.YesNo) != DialogResult.Yes) { closing = false; view.Enabled = true; return; }
-                closed = true; timer.Stop(); Close(); }
+                timer.Stop();
+                if (!state.ContainsKey("closed") && MessageBox.Show(Local("任务列表保存失败。仍要退出吗？", "Could not save the task list. Exit anyway?"), "Aown", MessageBoxButtons.YesNo) != DialogResult.Yes) { closing = false; view.Enabled = true; timer.Start(); return; }
+                closed = true; Close(); }
             else Call(new { op = "tick" });
         } catch (Exception error) { timer.Stop(); MessageBox.Show(error.Message); closed = true; Close(); } };
     }

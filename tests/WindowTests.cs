@@ -1,7 +1,10 @@
 using System;
 using System.IO;
+using System.IO.Pipes;
 using System.Linq;
 using System.Reflection;
+using System.Security.Cryptography;
+using System.Text;
 using System.Windows.Forms;
 using Xunit;
 
@@ -61,6 +64,12 @@ public class WindowTests : Fixture {
         var run = Launch(State, "--gui", Server.Root + "file.bin", Target("second.bin"));
         Assert.Equal(0, run.Item1);
         Window.Until(() => File.Exists(Target("second.bin")));
+        // A client that leaves without the acknowledgment must not break the pipe for the next launch.
+        string key = BitConverter.ToString(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(State.ToUpperInvariant()))).Replace("-", "");
+        using (NamedPipeClientStream client = new NamedPipeClientStream(".", "Aown-" + key, PipeDirection.InOut)) {
+            client.Connect(4000);
+            client.Write(Encoding.UTF8.GetBytes("[]\n"), 0, 3);
+        }
         Assert.Equal(0, Launch(State, "--gui").Item1);
         Assert.Single(window.Sent.Last(message => message.ContainsKey("jobs"))["jobs"] as System.Collections.ArrayList);
     }
