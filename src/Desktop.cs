@@ -494,14 +494,13 @@ class Desktop : Form {
                 win.BeginInvoke((Action)delegate() {
                     try {
                         try {
-                            string suggested = ChooseTarget(win, e.DownloadOperation.Uri, e.ResultFilePath);
-                            if (suggested == null) { e.Cancel = true; return; }
+                            string destination = ChooseTarget(win, e.DownloadOperation.Uri, e.ResultFilePath);
+                            if (destination == null) { e.Cancel = true; return; }
                             // Relative or existing destinations are refused, so nothing is
                             // overwritten.
-                            if (!Path.IsPathRooted(suggested) || File.Exists(suggested)) {
+                            if (!Path.IsPathRooted(destination) || File.Exists(destination)) {
                                 e.Cancel = true; status.Text = Local("目标已存在或路径无效，未开始下载。", "The destination exists or the path is invalid. Download cancelled."); return;
                             }
-                            string destination = suggested;
                             // Writes to ".aown-" plus 32 hex digits and the same extension in the
                             // target folder, so a partial file never carries the final name. For
                             // example, C:\D\app.apk becomes C:\D\.aown-…apk.
