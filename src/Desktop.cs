@@ -212,11 +212,11 @@ class Desktop : Form {
                     // and is still acknowledged.
                     if (request.Length == 2) {
                         last = "";
-                        Dictionary<string, object> status = Call(new { op = "add", url = request[0],
+                        Dictionary<string, object> state = Call(new { op = "add", url = request[0],
                             path = request[1], start = true });
                         // When the engine answers "Busy", the add is repeated with start false, so
                         // the link is still recorded without starting.
-                        if (status.ContainsKey("error") && (string)status["error"] == "Busy") Call(new { op = "add",
+                        if (state.ContainsKey("error") && (string)state["error"] == "Busy") Call(new { op = "add",
                             url = request[0], path = request[1], start = false });
                     }
                     inbox.WriteByte(1);
@@ -362,11 +362,11 @@ class Desktop : Form {
                 double total = Convert.ToDouble(job["total"]);
                 double percent = total > 0 ? 100 * Convert.ToDouble(job["received"]) / total : 0;
                 string phase = PhaseLabel((string)job["phase"]);
-                int links = Convert.ToInt32(job["connections"]);
+                int connections = Convert.ToInt32(job["connections"]);
                 // For example: "Aown | Downloading | 25.0% | 4 connections".
                 Text = string.Format("Aown | {0} | {1:F1}% | {2} {3}",
-                    phase, percent, links,
-                    Local("个连接", links == 1 ? "connection" : "connections"));
+                    phase, percent, connections,
+                    Local("个连接", connections == 1 ? "connection" : "connections"));
             } else Text = "Aown";
         }
         // While closing, nothing is posted and last stays unchanged, since the view is disabled.
