@@ -166,7 +166,7 @@ sealed class Window : IDisposable {
         get { return On(() => ((ListBox)Form.Controls[0].Controls[0]).Items.Cast<string>().ToList()).Select(line => json.Deserialize<Dictionary<string, object>>(line)).ToList(); }
     }
     /// <summary>
-    /// The first job of the latest state the page was sent.
+    /// The job at index in the latest state the page was sent.
     /// </summary>
     public Dictionary<string, object> Job(int index) {
         var jobs = (System.Collections.ArrayList)Sent.Last(message => message.ContainsKey("jobs"))["jobs"];

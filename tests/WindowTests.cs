@@ -48,14 +48,14 @@ public class WindowTests : Fixture {
 
     [Fact]
     public void CommandLineLinkStartsAfterInit() {
-        FieldInfo links = typeof(Desktop).GetField("guiArgs", BindingFlags.NonPublic | BindingFlags.Static);
+        FieldInfo guiArgs = typeof(Desktop).GetField("guiArgs", BindingFlags.NonPublic | BindingFlags.Static);
         MethodInfo main = typeof(Desktop).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
         try {
             window = Probe.Start(State, () => main.Invoke(null, new object[] { new[] { "--gui", Server.Root + "file.bin", Target("main.bin") } }));
             window.Type(new { op = "init" });
             Window.Until(() => File.Exists(Target("main.bin")));
             Assert.Equal(Server.Body, File.ReadAllBytes(Target("main.bin")));
-        } finally { links.SetValue(null, new string[0]); }
+        } finally { guiArgs.SetValue(null, new string[0]); }
     }
 
     [Fact]
